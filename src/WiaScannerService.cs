@@ -84,14 +84,14 @@ namespace EasyScan.Services
             int maxWidthPx = (int)System.Math.Round(A4WidthMm / 25.4 * dpi);
             int maxHeightPx = (int)System.Math.Round(A4HeightMm / 25.4 * dpi);
 
-            int? bedWidthMm = TryGetIntProperty(device.Properties, "Horizontal Bed Size");
-            int? bedHeightMm = TryGetIntProperty(device.Properties, "Vertical Bed Size");
+            int? bedWidthThousandthsInch = TryGetIntProperty(device.Properties, "Horizontal Bed Size");
+            int? bedHeightThousandthsInch = TryGetIntProperty(device.Properties, "Vertical Bed Size");
 
-            if (bedWidthMm.HasValue && bedWidthMm.Value > 0)
-                maxWidthPx = System.Math.Min(maxWidthPx, (int)(bedWidthMm.Value / 1000.0 * dpi));
+            if (bedWidthThousandthsInch.HasValue && bedWidthThousandthsInch.Value > 0)
+                maxWidthPx = System.Math.Min(maxWidthPx, (int)(bedWidthThousandthsInch.Value / 1000.0 * dpi));
 
-            if (bedHeightMm.HasValue && bedHeightMm.Value > 0)
-                maxHeightPx = System.Math.Min(maxHeightPx, (int)(bedHeightMm.Value / 1000.0 * dpi));
+            if (bedHeightThousandthsInch.HasValue && bedHeightThousandthsInch.Value > 0)
+                maxHeightPx = System.Math.Min(maxHeightPx, (int)(bedHeightThousandthsInch.Value / 1000.0 * dpi));
 
             TrySetProperty(item.Properties, PropHorizontalStart, 0);
             TrySetProperty(item.Properties, PropVerticalStart, 0);
