@@ -142,7 +142,7 @@ namespace EasyScan.Services
         {
             string? val = TryGetPropertyValue(properties, propertyName);
             // A missing or non-numeric value gives null, so no bed limit is applied.
-            return int.TryParse(val, out int parsed) ? parsed : (int?)null;
+            return int.TryParse(val, out int parsed) ? parsed : null;
         }
 
         private static string? TryGetPropertyValue(dynamic properties, string propertyName)
